@@ -1290,31 +1290,31 @@ namespace plugins
 					dest_ValoresDecServ.ValorServicos = orig_ValoresDecServ.ValorServicos;
 					dest_ValoresDecServ.ValorDeducoesSpecified = orig_ValoresDecServ.ValorDeducoesSpecified;
 					dest_ValoresDecServ.ValorDeducoes = orig_ValoresDecServ.ValorDeducoes;
-					dest_ValoresDecServ.ValorPisSpecified = dest_ValoresDecServ.ValorPisSpecified;
-					dest_ValoresDecServ.ValorPis = dest_ValoresDecServ.ValorPis;
-					dest_ValoresDecServ.ValorCofinsSpecified = dest_ValoresDecServ.ValorCofinsSpecified;
-					dest_ValoresDecServ.ValorCofins = dest_ValoresDecServ.ValorCofins;
-					dest_ValoresDecServ.ValorInssSpecified = dest_ValoresDecServ.ValorInssSpecified;
-					dest_ValoresDecServ.ValorInss = dest_ValoresDecServ.ValorInss;
-					dest_ValoresDecServ.ValorIrSpecified = dest_ValoresDecServ.ValorIrSpecified;
-					dest_ValoresDecServ.ValorIr = dest_ValoresDecServ.ValorIr;
-					dest_ValoresDecServ.ValorCsllSpecified = dest_ValoresDecServ.ValorCsllSpecified;
-					dest_ValoresDecServ.ValorCsll = dest_ValoresDecServ.ValorCsll;
-					dest_ValoresDecServ.OutrasRetencoesSpecified = dest_ValoresDecServ.OutrasRetencoesSpecified;
-					dest_ValoresDecServ.OutrasRetencoes = dest_ValoresDecServ.OutrasRetencoes;
+					dest_ValoresDecServ.ValorPisSpecified = orig_ValoresDecServ.ValorPisSpecified;
+					dest_ValoresDecServ.ValorPis = orig_ValoresDecServ.ValorPis;
+					dest_ValoresDecServ.ValorCofinsSpecified = orig_ValoresDecServ.ValorCofinsSpecified;
+					dest_ValoresDecServ.ValorCofins = orig_ValoresDecServ.ValorCofins;
+					dest_ValoresDecServ.ValorInssSpecified = orig_ValoresDecServ.ValorInssSpecified;
+					dest_ValoresDecServ.ValorInss = orig_ValoresDecServ.ValorInss;
+					dest_ValoresDecServ.ValorIrSpecified = orig_ValoresDecServ.ValorIrSpecified;
+					dest_ValoresDecServ.ValorIr = orig_ValoresDecServ.ValorIr;
+					dest_ValoresDecServ.ValorCsllSpecified = orig_ValoresDecServ.ValorCsllSpecified;
+					dest_ValoresDecServ.ValorCsll = orig_ValoresDecServ.ValorCsll;
+					dest_ValoresDecServ.OutrasRetencoesSpecified = orig_ValoresDecServ.OutrasRetencoesSpecified;
+					dest_ValoresDecServ.OutrasRetencoes = orig_ValoresDecServ.OutrasRetencoes;
 					dest_ValoresDecServ.ValorIssSpecified = false;
-					dest_ValoresDecServ.ValorIss = dest_ValoresDecServ.ValorIss;
-					dest_ValoresDecServ.AliquotaSpecified = dest_ValoresDecServ.AliquotaSpecified;
-					dest_ValoresDecServ.Aliquota = dest_ValoresDecServ.Aliquota / 100;// não usa os 2 decimais, usa como se fosse 0,0333, porém era passado como ,33;
-					dest_ValoresDecServ.DescontoIncondicionadoSpecified = dest_ValoresDecServ.DescontoIncondicionadoSpecified;
-					dest_ValoresDecServ.DescontoIncondicionado = dest_ValoresDecServ.DescontoIncondicionado;
-					dest_ValoresDecServ.DescontoCondicionadoSpecified = dest_ValoresDecServ.DescontoCondicionadoSpecified;
-					dest_ValoresDecServ.DescontoCondicionado = dest_ValoresDecServ.DescontoCondicionado;
+					dest_ValoresDecServ.ValorIss = orig_ValoresDecServ.ValorIss;
+					dest_ValoresDecServ.AliquotaSpecified = orig_ValoresDecServ.AliquotaSpecified;
+					dest_ValoresDecServ.Aliquota = orig_ValoresDecServ.Aliquota / 100;// não usa os 2 decimais, usa como se fosse 0,0333, porém era passado como ,33;
+					dest_ValoresDecServ.DescontoIncondicionadoSpecified = orig_ValoresDecServ.DescontoIncondicionadoSpecified;
+					dest_ValoresDecServ.DescontoIncondicionado = orig_ValoresDecServ.DescontoIncondicionado;
+					dest_ValoresDecServ.DescontoCondicionadoSpecified = orig_ValoresDecServ.DescontoCondicionadoSpecified;
+					dest_ValoresDecServ.DescontoCondicionado = orig_ValoresDecServ.DescontoCondicionado;
 				}
 
 				dest_Servico.IssRetido = orig_Servico.IssRetido;
-				dest_Servico.ResponsavelRetencaoSpecified = dest_Servico.ResponsavelRetencaoSpecified;
-				dest_Servico.ResponsavelRetencao = dest_Servico.ResponsavelRetencao;
+				dest_Servico.ResponsavelRetencaoSpecified = orig_Servico.ResponsavelRetencaoSpecified;
+				dest_Servico.ResponsavelRetencao = orig_Servico.ResponsavelRetencao;
 				// ItemListaServico is converted with the enum's ToString, so the value is the enum
 				// member name, for example "Item0702", not "07.02".
 				dest_Servico.ItemListaServico = orig_Servico.ItemListaServico.ToString();
