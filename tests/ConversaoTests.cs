@@ -43,8 +43,10 @@ public class ConversaoTests
 		return new BeltaroEnviarLoteRpsEnvio { EnviarLoteRpsEnvio = new EnviarLoteRpsEnvio { LoteRps = lote }, ComplementoServicos = lista.Select(r => new ComplementoServico { Servico = new tcDadosServico { CodigoPais = "249" } }).ToArray() };
 	}
 
-	private static T Le<T>(string xml)
+	// A provider reply: the content inside the root element named after T.
+	private static T Le<T>(string conteudo)
 	{
+		string xml = "<" + typeof(T).Name + " xmlns=\"" + NS + "\">" + conteudo + "</" + typeof(T).Name + ">";
 		return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(xml));
 	}
 
@@ -134,14 +136,14 @@ public class ConversaoTests
 	[Fact]
 	public void Respostas_tipadas_convertem_a_nota()
 	{
-		var lote = plugin.ConverteConsultarLoteRpsResposta(Le<prov.ConsultarLoteRpsResposta>("<ConsultarLoteRpsResposta xmlns=\"" + NS + "\"><Situacao>4</Situacao><ListaNfse>" + CompNfse + "</ListaNfse></ConsultarLoteRpsResposta>"));
+		var lote = plugin.ConverteConsultarLoteRpsResposta(Le<prov.ConsultarLoteRpsResposta>("<Situacao>4</Situacao><ListaNfse>" + CompNfse + "</ListaNfse>"));
 		Assert.Equal(4, lote.Situacao);
 		AssertNota(((ConsultarLoteRpsRespostaListaNfse)lote.Item).CompNfse[0]);
 
-		var rps = plugin.ConverteConsultarNfseRpsResposta(Le<prov.ConsultarNfseRpsResposta>("<ConsultarNfseRpsResposta xmlns=\"" + NS + "\">" + CompNfse + "</ConsultarNfseRpsResposta>"));
+		var rps = plugin.ConverteConsultarNfseRpsResposta(Le<prov.ConsultarNfseRpsResposta>(CompNfse));
 		AssertNota((tcCompNfse)rps.Item);
 
-		var faixa = plugin.ConverteConsultarNfseResposta(Le<prov.ConsultarNfseFaixaResposta>("<ConsultarNfseFaixaResposta xmlns=\"" + NS + "\"><ListaNfse>" + CompNfse + "</ListaNfse></ConsultarNfseFaixaResposta>"));
+		var faixa = plugin.ConverteConsultarNfseResposta(Le<prov.ConsultarNfseFaixaResposta>("<ListaNfse>" + CompNfse + "</ListaNfse>"));
 		AssertNota(((ConsultarNfseFaixaRespostaListaNfse)faixa.Item).CompNfse[0]);
 	}
 
@@ -150,12 +152,12 @@ public class ConversaoTests
 	[Fact]
 	public void Respostas_tipadas_convertem_as_mensagens()
 	{
-		var rps = plugin.ConverteConsultarNfseRpsResposta(Le<prov.ConsultarNfseRpsResposta>("<ConsultarNfseRpsResposta xmlns=\"" + NS + "\">" + Mensagens + "</ConsultarNfseRpsResposta>"));
+		var rps = plugin.ConverteConsultarNfseRpsResposta(Le<prov.ConsultarNfseRpsResposta>(Mensagens));
 		var m = Assert.Single(((ListaMensagemRetorno)rps.Item).MensagemRetorno);
 		Assert.Equal(new[] { "E10", "RPS ja informado.", "Confira o numero." }, new[] { m.Codigo, m.Mensagem, m.Correcao });
 
-		var lote = plugin.ConverteConsultarLoteRpsResposta(Le<prov.ConsultarLoteRpsResposta>("<ConsultarLoteRpsResposta xmlns=\"" + NS + "\"><Situacao>3</Situacao><ListaMensagemRetornoLote><MensagemRetorno>"
-			+ "<IdentificacaoRps><Numero>7</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps><Codigo>E12</Codigo><Mensagem>Duplicado</Mensagem></MensagemRetorno></ListaMensagemRetornoLote></ConsultarLoteRpsResposta>"));
+		var lote = plugin.ConverteConsultarLoteRpsResposta(Le<prov.ConsultarLoteRpsResposta>("<Situacao>3</Situacao><ListaMensagemRetornoLote><MensagemRetorno>"
+			+ "<IdentificacaoRps><Numero>7</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps><Codigo>E12</Codigo><Mensagem>Duplicado</Mensagem></MensagemRetorno></ListaMensagemRetornoLote>"));
 		var ml = Assert.Single(((ListaMensagemRetornoLote)lote.Item).MensagemRetorno);
 		Assert.Equal(new[] { "7", "A", "E12", "Duplicado" }, new[] { ml.IdentificacaoRps.Numero, ml.IdentificacaoRps.Serie, ml.Codigo, ml.Mensagem });
 	}
@@ -169,9 +171,9 @@ public class ConversaoTests
 		Assert.Equal("123", envio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
 		Assert.Equal(2, envio.Pedido.InfPedidoCancelamento.CodigoCancelamento);
 
-		var resposta = plugin.ConverteCancelarNfseResposta(Le<prov.CancelarNfseResposta>("<CancelarNfseResposta xmlns=\"" + NS + "\"><RetCancelamento><NfseCancelamento versao=\"2.03\"><Confirmacao><Pedido><InfPedidoCancelamento Id=\"C1\">"
+		var resposta = plugin.ConverteCancelarNfseResposta(Le<prov.CancelarNfseResposta>("<RetCancelamento><NfseCancelamento versao=\"2.03\"><Confirmacao><Pedido><InfPedidoCancelamento Id=\"C1\">"
 			+ "<IdentificacaoNfse><Numero>123</Numero><CpfCnpj><Cnpj>11222333000181</Cnpj></CpfCnpj><InscricaoMunicipal>12345</InscricaoMunicipal><CodigoMunicipio>3550308</CodigoMunicipio></IdentificacaoNfse>"
-			+ "<CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>2026-03-05T08:15:00</DataHora></Confirmacao></NfseCancelamento></RetCancelamento></CancelarNfseResposta>"));
+			+ "<CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>2026-03-05T08:15:00</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>"));
 		var conf = ((RetCancelamento)resposta.Item).NfseCancelamento[0].Confirmacao;
 		Assert.Equal(new DateTime(2026, 3, 5, 8, 15, 0), conf.DataHora);
 		Assert.Equal("123", conf.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
@@ -181,10 +183,10 @@ public class ConversaoTests
 	[Fact]
 	public void Cancelamento_mensagens_e_retorno_vazio()
 	{
-		var erro = plugin.ConverteCancelarNfseResposta(Le<prov.CancelarNfseResposta>("<CancelarNfseResposta xmlns=\"" + NS + "\">" + Mensagens + "</CancelarNfseResposta>"));
+		var erro = plugin.ConverteCancelarNfseResposta(Le<prov.CancelarNfseResposta>(Mensagens));
 		Assert.Equal("E10", Assert.Single(((ListaMensagemRetorno)erro.Item).MensagemRetorno).Codigo);
 
-		var vazio = plugin.ConverteCancelarNfseResposta(Le<prov.CancelarNfseResposta>("<CancelarNfseResposta xmlns=\"" + NS + "\"><RetCancelamento/></CancelarNfseResposta>"));
+		var vazio = plugin.ConverteCancelarNfseResposta(Le<prov.CancelarNfseResposta>("<RetCancelamento/>"));
 		Assert.Null(vazio.Item);
 	}
 }
