@@ -83,8 +83,9 @@ namespace NfseServer
 			else if (operacao == "ConsultarNfsePorFaixa")
 			{
 				XElement faixa = envio.Element(ns + "Faixa");
-				var notasFaixa = doPrestador.Where(c => (long)c.Descendants(ns + "Numero").First() >= (long)faixa.Element(ns + "NumeroNfseInicial")
-					&& (long)c.Descendants(ns + "Numero").First() <= (long)faixa.Element(ns + "NumeroNfseFinal")).ToList();
+				long inicial = (long)faixa.Element(ns + "NumeroNfseInicial"), final = (long)faixa.Element(ns + "NumeroNfseFinal");
+				// The note's own Numero is the first one in the CompNfse.
+				var notasFaixa = doPrestador.Where(c => (long)c.Descendants(ns + "Numero").First() is long n && n >= inicial && n <= final).ToList();
 				resposta = new XElement(ns + "ConsultarNfseFaixaResposta", notasFaixa.Count > 0
 					? new XElement(ns + "ListaNfse", notasFaixa)
 					: new XElement(ns + "Erro", new XElement(ns + "ErroID", "E81"), new XElement(ns + "ErroMensagem", "Nenhuma NFS-e na faixa informada."), new XElement(ns + "ErroSolucao", "Confira a faixa de números.")));
