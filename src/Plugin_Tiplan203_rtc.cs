@@ -62,8 +62,8 @@ namespace plugins
 				StreamReader sr = new StreamReader("controle\\" + nomeArq);
 				string line = "";
 				line = sr.ReadLine();
-				string[] valores = line.Split('|');
 				sr.Close();
+				string[] valores = line.Split('|');
 
 				BeltaroConsultarNfseRpsEnvio envConsRps = new BeltaroConsultarNfseRpsEnvio();
 				envConsRps.ConsultarNfseRpsEnvio = new ConsultarNfseRpsEnvio();
@@ -105,9 +105,8 @@ namespace plugins
 						foreach (XmlNode node in mensagemRetornos)
 						{
 							// Message children are read by position: code first, then message,
-							// then correction. A MensagemRetorno with fewer than three children
-							// throws, and the catch below turns that into Situacao 1.
-							mensagemRetorno = mensagemRetorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+							// then the optional correction, empty when the RPS reply has none.
+							mensagemRetorno = mensagemRetorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
 						}
 						resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao><ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
 					}
@@ -346,7 +345,7 @@ namespace plugins
             httpWebRequest.Headers.Add("SOAPAction", aux);
 
             string soap = "";
-            soap = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Header/><soapenv:Body><" + operacao + " xmlns=\"http://nfse.abrasf.org.br/\"><nfseCabecMsg xmlns=\"\"><![CDATA[<cabecalho versao=\"2.03\"><versaoDados>2.03</versaoDados></cabecalho>]]></nfseCabecMsg><nfseDadosMsg xmlns=\"\"><![CDATA["+ xml + "]]></nfseDadosMsg></" + operacao + "></soapenv:Body></soapenv:Envelope>";
+            soap = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soapenv:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Header/><soapenv:Body><" + operacao + " xmlns=\"http://nfse.abrasf.org.br/\"><nfseCabecMsg xmlns=\"\"><![CDATA[<cabecalho versao=\"2.03\"><versaoDados>2.03</versaoDados></cabecalho>]]></nfseCabecMsg><nfseDadosMsg xmlns=\"\"><![CDATA["+ xml + "]]></nfseDadosMsg></" + operacao + "></soapenv:Body></soapenv:Envelope>";
 
 			nfsecomum.Log.WriteLine("URL DO SOAP: " + url);
 			nfsecomum.Log.WriteLine("soap: \n" + soap);
@@ -1315,9 +1314,8 @@ namespace plugins
 				dest_Servico.IssRetido = orig_Servico.IssRetido;
 				dest_Servico.ResponsavelRetencaoSpecified = orig_Servico.ResponsavelRetencaoSpecified;
 				dest_Servico.ResponsavelRetencao = orig_Servico.ResponsavelRetencao;
-				// ItemListaServico is converted with the enum's ToString, so the value is the enum
-				// member name, for example "Item0702", not "07.02".
-				dest_Servico.ItemListaServico = orig_Servico.ItemListaServico.ToString();
+				// ItemListaServico goes back to the dotted code: member "Item0702" gives "07.02".
+				dest_Servico.ItemListaServico = orig_Servico.ItemListaServico.ToString().Substring(4).Insert(2, ".");
 				if (Funcoes.FunGenericas.BuscaComplementosConfigurador(nfseOrig.PrestadorServico.IdentificacaoPrestador.CpfCnpj.Item, "enviaCNAE").Trim().ToLower().Equals("nao")) dest_Servico.CodigoCnaeSpecified = false;
 				else dest_Servico.CodigoCnaeSpecified = orig_Servico.CodigoCnaeSpecified;
 				dest_Servico.CodigoCnae = orig_Servico.CodigoCnae;

@@ -123,6 +123,11 @@ public class ConsultaTests : IClassFixture<ServidorFixture>
 		Assert.Equal("4", Valores(resposta, "Situacao")[0]);
 		Assert.Equal(new[] { "5", "30" }, Valores(resposta, "Numero"));
 
+		File.WriteAllText("controle/98765432100.557", "99|B|1\n");
+		string semNota = ConsultaLote("98765432100", "777", "557");
+		Assert.Equal("3", Valores(semNota, "Situacao")[0]);
+		Assert.Equal("E4", Valores(semNota, "Codigo").Single());
+
 		Assert.Throws<FileNotFoundException>(() => ConsultaLote("98765432100", "777", "556"));
 	}
 

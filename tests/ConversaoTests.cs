@@ -127,6 +127,7 @@ public class ConversaoTests
 		Assert.False(v.ValorIssSpecified);
 		Assert.Equal(1, inf.Servico.ResponsavelRetencao);
 		Assert.True(inf.Servico.ResponsavelRetencaoSpecified);
+		Assert.Equal("07.02", inf.Servico.ItemListaServico);
 		Assert.Equal(ItemChoiceType.Cpf, inf.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName);
 		Assert.Equal("RJ", inf.Tomador.Endereco.Uf);
 		Assert.Equal("20040002", inf.Tomador.Endereco.Cep);
