@@ -555,10 +555,10 @@ namespace plugins
                     dest_Servico.IBSCBS.OperacaoUsoConsumoPessoal = "0";
                     if (IBSCBS.valores != null && IBSCBS.valores.trib != null && IBSCBS.valores.trib.gIBSCBS != null)
                     {
-                        var tribIBSCSB = IBSCBS.valores.trib;
+                        var tribIBSCBS = IBSCBS.valores.trib;
                         dest_Servico.IBSCBS.ValoresTributos = new nfse_tiplan203_rtc.tcValoresTributos();
-                        dest_Servico.IBSCBS.ValoresTributos.SituacaoTributaria = tribIBSCSB.gIBSCBS.CST;
-                        dest_Servico.IBSCBS.ValoresTributos.ClassificacaoTributaria = tribIBSCSB.gIBSCBS.cClassTrib;
+                        dest_Servico.IBSCBS.ValoresTributos.SituacaoTributaria = tribIBSCBS.gIBSCBS.CST;
+                        dest_Servico.IBSCBS.ValoresTributos.ClassificacaoTributaria = tribIBSCBS.gIBSCBS.cClassTrib;
                     }
                 }
 
@@ -762,10 +762,10 @@ namespace plugins
                 dest_Servico.IBSCBS.OperacaoUsoConsumoPessoal = "0";
                 if (IBSCBS.valores != null && IBSCBS.valores.trib != null && IBSCBS.valores.trib.gIBSCBS != null)
                 {
-                    var tribIBSCSB = IBSCBS.valores.trib;
+                    var tribIBSCBS = IBSCBS.valores.trib;
                     dest_Servico.IBSCBS.ValoresTributos = new nfse_tiplan203_rtc.tcValoresTributos();
-                    dest_Servico.IBSCBS.ValoresTributos.SituacaoTributaria = tribIBSCSB.gIBSCBS.CST;
-                    dest_Servico.IBSCBS.ValoresTributos.ClassificacaoTributaria = tribIBSCSB.gIBSCBS.cClassTrib;
+                    dest_Servico.IBSCBS.ValoresTributos.SituacaoTributaria = tribIBSCBS.gIBSCBS.CST;
+                    dest_Servico.IBSCBS.ValoresTributos.ClassificacaoTributaria = tribIBSCBS.gIBSCBS.cClassTrib;
                 }
             }
 
@@ -1645,10 +1645,10 @@ namespace plugins
 			numNFSe = numero[0].InnerText;
 			// The first child of the first IdentificacaoRps is used as the RPS number inside the
 			// output.
-			string inscrMunicipal = idRps[0].ChildNodes[0].InnerText;
+			string numeroRps = idRps[0].ChildNodes[0].InnerText;
 			// Series "NFe", type 1, status 0 and the simples/incentive flags (both 2) are fixed
 			// values. Competencia reuses the emission date.
-			string nfseComp = "<CompNfse><Nfse><InfNfse><Numero>" + numNFSe + "</Numero><CodigoVerificacao>" + codVerif[0].InnerText + "</CodigoVerificacao><DataEmissao>" + dataEmiss[0].InnerText + "</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + inscrMunicipal + "</Numero><Serie>NFe</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" + dataEmiss[0].InnerText + "</DataEmissao> <Status>0</Status></Rps><Competencia>" + dataEmiss[0].InnerText + "</Competencia><OptanteSimplesNacional>2</OptanteSimplesNacional><IncentivoFiscal>2</IncentivoFiscal></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";
+			string nfseComp = "<CompNfse><Nfse><InfNfse><Numero>" + numNFSe + "</Numero><CodigoVerificacao>" + codVerif[0].InnerText + "</CodigoVerificacao><DataEmissao>" + dataEmiss[0].InnerText + "</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + numeroRps + "</Numero><Serie>NFe</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" + dataEmiss[0].InnerText + "</DataEmissao> <Status>0</Status></Rps><Competencia>" + dataEmiss[0].InnerText + "</Competencia><OptanteSimplesNacional>2</OptanteSimplesNacional><IncentivoFiscal>2</IncentivoFiscal></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";
 			return nfseComp;
 		}
 
@@ -1663,7 +1663,6 @@ namespace plugins
 			try
 			{
                 XmlDocument doc = new XmlDocument();
-                XmlNodeList xmlEmitSit = null;
                 XmlNodeList mensagemRetornos = null;
 
                 try
@@ -1678,7 +1677,6 @@ namespace plugins
                     doc.LoadXml(respPref);
                 }
 
-                xmlEmitSit = doc.GetElementsByTagName("Numero", "*");
                 mensagemRetornos = doc.GetElementsByTagName("MensagemRetorno", "*");
 
                 // Messages take precedence: a reply carrying both messages and a note is reported
@@ -1732,7 +1730,7 @@ namespace plugins
 			try
 			{
                 XmlDocument doc = new XmlDocument();
-                XmlNodeList xmlEmitSit = null;
+                XmlNodeList lstNumeroNota = null;
 
                 try
                 {
@@ -1746,9 +1744,9 @@ namespace plugins
                     doc.LoadXml(respPref);
                 }
 
-                xmlEmitSit = doc.GetElementsByTagName("Numero", "*");
+                lstNumeroNota = doc.GetElementsByTagName("Numero", "*");
 
-                if (xmlEmitSit != null && xmlEmitSit.Count > 0)
+                if (lstNumeroNota != null && lstNumeroNota.Count > 0)
                 {
                     xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + MontaCompNfse(respPref, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item) + "</ConsultarNfseRpsResposta>";
                 }
