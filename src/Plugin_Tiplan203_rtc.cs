@@ -96,7 +96,7 @@ namespace plugins
 					if (lstNumeroNota != null && lstNumeroNota.Count > 0)
 					{
 						string compNfse = MontaCompNfse(wsproxy_retorno, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
-						resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + compNfse + "</ListaNfse></ConsultarLoteRpsResposta>";
+						resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns=\"" + NAMESPACE + "\"><Situacao>4</Situacao><ListaNfse>" + compNfse + "</ListaNfse></ConsultarLoteRpsResposta>";
 					}
 					else
 					{
@@ -108,7 +108,7 @@ namespace plugins
 							// then the optional correction, empty when the RPS reply has none.
 							mensagemRetorno = mensagemRetorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
 						}
-						resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao><ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+						resposta = "<ConsultarLoteRpsResposta xmlns=\"" + NAMESPACE + "\"><Situacao>3</Situacao><ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
 					}
 				}
 				catch (Exception e)
@@ -117,7 +117,7 @@ namespace plugins
 					// Situacao 1 plus code E99 is the plugin's own failure marker. The exception
 					// text goes into Correcao as raw text, so characters such as '<' in it end up
 					// unescaped in the XML.
-					resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin</Mensagem><Correcao>" + e.ToString() + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+					resposta = "<ConsultarLoteRpsResposta xmlns=\"" + NAMESPACE + "\"><Situacao>1</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin</Mensagem><Correcao>" + e.ToString() + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
 				}
 			}
 			else
@@ -250,7 +250,7 @@ namespace plugins
 			if (compNfse_nodes != null && compNfse_nodes.Count > 0)
 			{
 				string compNfse = MontaCompNfse(resposta, envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item);
-				resposta = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse>" + compNfse + "</ListaNfse></ConsultarNfseFaixaResposta>";
+				resposta = "<ConsultarNfseFaixaResposta xmlns=\"" + NAMESPACE + "\"><ListaNfse>" + compNfse + "</ListaNfse></ConsultarNfseFaixaResposta>";
 			}
             else
             {
@@ -290,7 +290,7 @@ namespace plugins
                             mensagemRetorno += "<MensagemRetorno><Codigo>" + codigo.Trim() + "</Codigo><Mensagem>" + mensagem + "</Mensagem><Correcao>" + correcao + "</Correcao></MensagemRetorno>";
                         }
                     }
-                    resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
+                    resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns=\"" + NAMESPACE + "\"><ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
                 }
                 else if (respostaMessage != null && respostaMessage.Count > 0)//Tipo de retorno para: MensagemRetorno
                 {
@@ -316,7 +316,7 @@ namespace plugins
                             mensagemRetorno += "<MensagemRetorno><Codigo>" + codigo.Trim() + "</Codigo><Mensagem>" + mensagem + "</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno>";
                         }
                     }
-                    resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
+                    resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns=\"" + NAMESPACE + "\"><ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
                 }
 
                 // When the reply has neither CompNfse, Erro nor MensagemRetorno, resposta is still
@@ -345,7 +345,7 @@ namespace plugins
             httpWebRequest.Headers.Add("SOAPAction", aux);
 
             string soap = "";
-            soap = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soapenv:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Header/><soapenv:Body><" + operacao + " xmlns=\"http://nfse.abrasf.org.br/\"><nfseCabecMsg xmlns=\"\"><![CDATA[<cabecalho versao=\"2.03\"><versaoDados>2.03</versaoDados></cabecalho>]]></nfseCabecMsg><nfseDadosMsg xmlns=\"\"><![CDATA["+ xml + "]]></nfseDadosMsg></" + operacao + "></soapenv:Body></soapenv:Envelope>";
+            soap = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soapenv:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Header/><soapenv:Body><" + operacao + " xmlns=\"http://nfse.abrasf.org.br/\"><nfseCabecMsg xmlns=\"\"><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg xmlns=\"\"><![CDATA["+ xml + "]]></nfseDadosMsg></" + operacao + "></soapenv:Body></soapenv:Envelope>";
 
 			nfsecomum.Log.WriteLine("URL DO SOAP: " + url);
 			nfsecomum.Log.WriteLine("soap: \n" + soap);
@@ -1704,18 +1704,18 @@ namespace plugins
                         if (node.ChildNodes.Item(0).InnerText.Equals("E92") || node.ChildNodes.Item(0).InnerText.Equals("E180") || node.ChildNodes.Item(0).InnerText.Equals("E861"))
                             situacao = "2";
                     }
-                    xml = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>" + situacao + "</Situacao><ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+                    xml = "<ConsultarLoteRpsResposta xmlns=\"" + NAMESPACE + "\"><Situacao>" + situacao + "</Situacao><ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
                 }
                 else
                 {
                     var compNfse = MontaCompNfse(respPref, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
-                    xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + compNfse + "</ListaNfse></ConsultarLoteRpsResposta>";
+                    xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns=\"" + NAMESPACE + "\"><Situacao>4</Situacao><ListaNfse>" + compNfse + "</ListaNfse></ConsultarLoteRpsResposta>";
                 }
             }
 			catch (Exception e)
 			{
 				nfsecomum.Log.WriteLine("Nota com erro 2(catch): " + e.Message);
-				xml = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_tiplan203_rtc</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+				xml = "<ConsultarLoteRpsResposta xmlns=\"" + NAMESPACE + "\"><Situacao>1</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_tiplan203_rtc</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
 			}
 			return xml;
 		}
@@ -1748,7 +1748,7 @@ namespace plugins
 
                 if (lstNumeroNota != null && lstNumeroNota.Count > 0)
                 {
-                    xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + MontaCompNfse(respPref, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item) + "</ConsultarNfseRpsResposta>";
+                    xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseRpsResposta xmlns=\"" + NAMESPACE + "\">" + MontaCompNfse(respPref, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item) + "</ConsultarNfseRpsResposta>";
                 }
                 else
                 {
@@ -1760,13 +1760,13 @@ namespace plugins
                         // than two children throws, and the catch below turns that into E99.
                         mensagemRetorno = mensagemRetorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem></MensagemRetorno>";
                     }
-                    xml = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></ConsultarNfseRpsResposta>";
+                    xml = "<ConsultarNfseRpsResposta xmlns=\"" + NAMESPACE + "\"><ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></ConsultarNfseRpsResposta>";
                 }
             }
 			catch (Exception e)
 			{
 				nfsecomum.Log.WriteLine("Nota com erro 2(catch): " + e.Message);
-				xml = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_tiplan203_rtc</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseRpsResposta>";
+				xml = "<ConsultarNfseRpsResposta xmlns=\"" + NAMESPACE + "\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_tiplan203_rtc</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseRpsResposta>";
 			}
 			return xml;
 		}
