@@ -34,7 +34,7 @@ public class ServidorFixture : IDisposable
 	}
 }
 
-// J3 to J6: the queries over SOAP, through the plug-in as the host calls it.
+// The queries over SOAP, through the plug-in as the host calls it.
 public class ConsultaTests : IClassFixture<ServidorFixture>
 {
 	private static readonly XNamespace ns = "http://www.abrasf.org.br/nfse.xsd";

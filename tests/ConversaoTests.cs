@@ -8,7 +8,7 @@ using plugins;
 using Xunit;
 using prov = nfse_tiplan203_rtc;
 
-// J7 to J9: the public conversions a host calls.
+// The public conversions a host calls.
 public class ConversaoTests
 {
 	private const string NS = "http://www.abrasf.org.br/nfse.xsd";
